@@ -34,7 +34,7 @@ namespace WINDOW_TEST
 
         public void TaskEndFunction()
         {
-
+            TaskCompleted = true;
         }
     }
 }
