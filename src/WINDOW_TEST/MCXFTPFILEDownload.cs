@@ -101,6 +101,7 @@ namespace WINDOW_TEST
 
                 XmlDocument xdoc = new XmlDocument();
                 xdoc.Load(strm);
+                resp.Close();
 
                 // The session id is sent back as the "Session" cookie on every later list and
                 // download request. A reply without this node makes SelectSingleNode return null,
@@ -150,6 +151,7 @@ namespace WINDOW_TEST
                     fs.Write(buffer, 0, nReadLength);
                 }
                 fs.Close();
+                resp.Close();
                 vDownloadFileFullName = vDownloadFilePath + @"\" + xFileName;
             }
             catch (Exception err)
@@ -195,6 +197,7 @@ namespace WINDOW_TEST
 
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.Load(strm);
+                resp.Close();
 
                 foreach (XmlNode node in xDoc.SelectNodes("/response/files/file/FileName"))
                 {
