@@ -76,6 +76,18 @@ namespace Tests
             AssertDownloaded(Fetch("SPAN", date, "MCX"), name, "span");
         }
 
+        [Theory]
+        [InlineData("MCXFO", "COMMON/RPFFILES/", "MCX-SXCCL-EDSRPF-")]
+        [InlineData("MCXCD", "COMMON/RPF FILE/", "MCX-SXCCLRPF-")]
+        public void SpanForTodayFetchesTheIFileWithTheGivenId(string segment, string webDir, string prefix)
+        {
+            DateTime date = DateTime.Now;
+            string name = prefix + date.ToString("yyyyMMdd") + "-1530-07-I.SPN";
+            Put(webDir + prefix + date.ToString("yyyyMMdd") + "-1200-03-I.SPN", "other id");
+            Put(webDir + name, "span");
+            AssertDownloaded(Fetch("SPAN", date, segment, 7), name, "span");
+        }
+
         [Fact]
         public void BhavCopyForMcxTakesTheAprilToMarchYearFolder()
         {

@@ -270,7 +270,6 @@ namespace WINDOW_TEST
                         FileName = SearchFileName(xWebDir, "MCX-SXCCLRPF-" + vDate.ToString("yyyyMMdd") + "-\\d{4}-" + xFileID.ToString("00") + "-I.SPN");
                         if (FileName == "")
                             throw (new System.Exception("File Not Found On " + xWebDir));
-                        DownloadFile(xWebDir, FileName);
                     }
                     else
                     {
@@ -299,7 +298,6 @@ namespace WINDOW_TEST
 
                     if (FileName == "")
                         throw (new System.Exception("File Not Found On " + xWebDir));
-                    DownloadFile(xWebDir, FileName);
                     DownloadFile(xWebDir + "/" + FileName, FileName);
                 }
             }
