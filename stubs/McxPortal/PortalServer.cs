@@ -44,9 +44,12 @@ namespace McxPortal
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
-                try { Answer(context.Request, context.Response); }
-                catch (Exception) { context.Response.StatusCode = 500; }
-                context.Response.Close();
+                try
+                {
+                    Answer(context.Request, context.Response);
+                    context.Response.Close();
+                }
+                catch (Exception) { context.Response.Abort(); }
             }
         }
 
