@@ -72,16 +72,17 @@ namespace McxPortal
             Cookie cookie = request.Cookies["Session"];
             bool known;
             lock (sessions) known = cookie != null && sessions.Contains(cookie.Value);
+            string dir = Local(request.QueryString["Dir"]), file = Local(request.QueryString["File"]);
             if (!known)
                 response.StatusCode = 403;
-            else if (command == "List" && Directory.Exists(Local(request.QueryString["Dir"])))
+            else if (command == "List" && Directory.Exists(dir))
             {
-                XElement files = new XElement("files", Directory.GetFileSystemEntries(Local(request.QueryString["Dir"]))
+                XElement files = new XElement("files", Directory.GetFileSystemEntries(dir)
                     .Select(entry => new XElement("file", new XElement("FileName", Uri.EscapeDataString(Path.GetFileName(entry))))));
                 Send(response, Encoding.UTF8.GetBytes(new XElement("response", files).ToString()));
             }
-            else if (command == "Download" && File.Exists(Local(request.QueryString["File"])))
-                Send(response, File.ReadAllBytes(Local(request.QueryString["File"])));
+            else if (command == "Download" && File.Exists(file))
+                Send(response, File.ReadAllBytes(file));
             else
                 response.StatusCode = 404;
         }
