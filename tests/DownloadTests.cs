@@ -67,13 +67,17 @@ namespace Tests
             return date.ToString("MMM").ToUpper();
         }
 
-        [Fact]
-        public void SpanForMcxInAnotherMonthComesFromYearAndMonthFolders()
+        // A year ago has today's month and day number, yet is not today.
+        [Theory]
+        [InlineData("MCX", "COMMON/RPFFILE/{0:yyyy}/{1}/", "MCXRPF-")]
+        [InlineData("MCXCD", "COMMON/RPF FILE/YEAR {0:yyyy}/{1}/{0:ddMMyyyy}/", "MCX-SXCCLRPF-")]
+        [InlineData("MCXFO", "COMMON/RPFFILES/", "MCX-SXCCL-EDSRPF-")]
+        public void SpanForAPastDateFetchesTheEFile(string segment, string webDir, string prefix)
         {
-            DateTime date = DateTime.Now.AddMonths(-1);
-            string name = "MCXRPF-" + date.ToString("yyyyMMdd") + "-1530-02-E.SPN";
-            Put("COMMON/RPFFILE/" + date.Year + "/" + Month(date) + "/" + name, "span");
-            AssertDownloaded(Fetch("SPAN", date, "MCX"), name, "span");
+            DateTime date = DateTime.Now.AddYears(-1);
+            string name = prefix + date.ToString("yyyyMMdd") + "-1530-02-E.SPN";
+            Put(string.Format(webDir, date, Month(date)) + name, "span");
+            AssertDownloaded(Fetch("SPAN", date, segment, 7), name, "span");
         }
 
         [Theory]
@@ -110,6 +114,19 @@ namespace Tests
             DateTime date = new DateTime(2024, 1, 5);
             Put("COMMON/VAR FILES/MCX-SX-EQ_VAR-20240105-01-I.CSV", "var");
             AssertDownloaded(Fetch("VAR FILE", date, "MCXEQ"), "MCX-SX-EQ_VAR-20240105-01-I.CSV", "var");
+        }
+
+        [Fact]
+        public void RepeatRequestThatDownloadsNothingReportsNoFile()
+        {
+            Put("COMMON/CONTRACT MASTER/CTCLCONTRACTMASTER/MCXSCRIPS.BCP", "scrips");
+            MCXFileDownloadConfirmation result = null;
+            MCXFTPFILEDownload download = new MCXFTPFILEDownload();
+            download.MCXFileDownloadEventHandler += (sender, e) => result = e;
+            download.Request(url, "user", "pw", folder, "CONT", DateTime.Now, "MCX", 0);
+            download.Request(url, "user", "pw", folder, "VAR FILE", DateTime.Now, "MCX", 0);
+            Assert.Null(result.Error);
+            Assert.Null(result.DownloadedFileName);
         }
 
         // Error paths: reported through Error with a subscriber, thrown without one.

@@ -93,6 +93,7 @@ namespace WINDOW_TEST
 
                 strm = req.GetRequestStream();
                 strm.Write(bytes, 0, bytes.Length);
+                strm.Close();
 
                 resp = req.GetResponse();
                 http = (HttpWebResponse)resp;
@@ -146,12 +147,18 @@ namespace WINDOW_TEST
 
                 // FileMode.Create overwrites an existing file of the same name.
                 FileStream fs = new FileStream(vDownloadFilePath + @"\" + xFileName, FileMode.Create);
-                while ((nReadLength = strm.Read(buffer, 0, buffer.Length)) > 0)
+                try
                 {
-                    fs.Write(buffer, 0, nReadLength);
+                    while ((nReadLength = strm.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        fs.Write(buffer, 0, nReadLength);
+                    }
                 }
-                fs.Close();
-                resp.Close();
+                finally
+                {
+                    fs.Close();
+                    resp.Close();
+                }
                 vDownloadFileFullName = vDownloadFilePath + @"\" + xFileName;
             }
             catch (Exception err)
@@ -234,9 +241,9 @@ namespace WINDOW_TEST
                 if (vSegment == "MCX")
                 {
 
-                    // Only the month is compared here. A matching month searches the flat folder;
-                    // any other month goes through year and month subfolders.
-                    if (DateTime.Now.Month == vDate.Month)
+                    // The current month of the current year searches the flat folder; any other
+                    // month goes through year and month subfolders.
+                    if (DateTime.Now.Year == vDate.Year && DateTime.Now.Month == vDate.Month)
                     {
                         xWebDir = "/COMMON/RPFFILE";
                         // On the current day the file with the requested two-digit ID and suffix
@@ -264,7 +271,7 @@ namespace WINDOW_TEST
                 }
                 else if (vSegment == "MCXCD")
                 {
-                    if (DateTime.Now.Day == vDate.Day)
+                    if (DateTime.Now.Date == vDate.Date)
                     {
                         xWebDir = "/COMMON/RPF FILE/";
                         FileName = SearchFileName(xWebDir, "MCX-SXCCLRPF-" + vDate.ToString("yyyyMMdd") + "-\\d{4}-" + xFileID.ToString("00") + "-I.SPN");
@@ -291,7 +298,7 @@ namespace WINDOW_TEST
                 else if (vSegment == "MCXFO")
                 {
                     xWebDir = "/COMMON/RPFFILES/";
-                    if (DateTime.Now.Day == vDate.Day)
+                    if (DateTime.Now.Date == vDate.Date)
                         FileName = SearchFileName(xWebDir, "MCX-SXCCL-EDSRPF-" + vDate.ToString("yyyyMMdd") + "-\\d{4}-" + xFileID.ToString("00") + "-I.SPN");
                     else
                         FileName = SearchFileName(xWebDir, "MCX-SXCCL-EDSRPF-" + vDate.ToString("yyyyMMdd") + "-\\d{4}-\\d{2}-E.SPN");
@@ -494,6 +501,7 @@ namespace WINDOW_TEST
             this.vFileType = xFileType;
             this.vSegment = xSegment;
             this.vDate = xDate;
+            this.vDownloadFileFullName = null;
 
             try
             {
@@ -517,8 +525,8 @@ namespace WINDOW_TEST
                     this.GetDownloadVarFile();
                 }
 
-                // When no file type matched, nothing was downloaded and this holds whatever the
-                // field already contained.
+                // When nothing was downloaded (no file type matched, or the segment has no such
+                // file), this is null.
                 e.DownloadedFileName = vDownloadFileFullName;
                 if (MCXFileDownloadEventHandler != null)
                 {
