@@ -21,7 +21,6 @@ namespace WINDOW_TEST
         string postdata;
         Stream strm;
         WebResponse resp;
-        HttpWebResponse http;
         TextReader tr;
         String Str;
         int nReadLength;
@@ -96,7 +95,6 @@ namespace WINDOW_TEST
                 strm.Close();
 
                 resp = req.GetResponse();
-                http = (HttpWebResponse)resp;
 
                 strm = resp.GetResponseStream();
 
@@ -196,7 +194,6 @@ namespace WINDOW_TEST
                 req.ContentType = "application/x-www-form-urlencoded";
 
                 resp = req.GetResponse();
-                http = (HttpWebResponse) resp;
                 
                 strm = resp.GetResponseStream();
                 
