@@ -277,7 +277,7 @@ namespace WINDOW_TEST
                     }
                     else
                     {
-                        xWebDir = "/COMMON/RPF FILE/YEAR " + vDate.Year.ToString("0000"); ;
+                        xWebDir = "/COMMON/RPF FILE/YEAR " + vDate.Year.ToString("0000");
                         FileName = SearchFileName(xWebDir, vDate.ToString("MMM").ToUpper());
                         if (FileName == "")
                             throw (new System.Exception("File Not Found On " + xWebDir));
